@@ -299,21 +299,21 @@ namespace CC_Hex2Bin
 
             using (var archive = ZipFile.Open(@zip_file_path, ZipArchiveMode.Update))
             {
-                archive.CreateEntryFromFile(file_path + "\\" + file_name + ".bin", file_name + ".bin");
-                archive.CreateEntryFromFile(file_path + "\\" + file_name + ".json", file_name + ".json");
+                archive.CreateEntryFromFile(file_path + "/" + file_name + ".bin", file_name + ".bin");
+                archive.CreateEntryFromFile(file_path + "/" + file_name + ".json", file_name + ".json");
             }
 
             if (Directory.Exists(tmp_file_path))
             {
                 Directory.Delete(tmp_file_path);
             }
-            if (File.Exists(file_path + "\\" + file_name + ".bin"))
+            if (File.Exists(file_path + "/" + file_name + ".bin"))
             {
-                File.Delete(file_path + "\\" + file_name + ".bin");
+                File.Delete(file_path + "/" + file_name + ".bin");
             }
-            if (File.Exists(file_path + "\\" + file_name + ".json"))
+            if (File.Exists(file_path + "/" + file_name + ".json"))
             {
-                File.Delete(file_path + "\\" + file_name + ".json");
+                File.Delete(file_path + "/" + file_name + ".json");
             }
         }
         
