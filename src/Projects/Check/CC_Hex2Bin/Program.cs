@@ -81,7 +81,7 @@ namespace CC_Hex2Bin
             ExportImageFile(OutputBinFileName, raw_arr);
 
             // get enc fw message
-            enc_arr = GetFwEncSettings(raw_arr);
+            enc_arr = GetFwEncData(raw_arr);
             OutputBinFileName = file_name + ".bin";
             OutputJsonFileName = file_name + ".json";
             config.EncMode = "1";
@@ -101,24 +101,24 @@ namespace CC_Hex2Bin
         }
         private static string GetFwSignature(byte[] image_array)
         {
-            UInt32 tmp = 0;
+            UInt32 signature = 0;
             if (image_array.Length > FW_MAX_FILE_SIZE)
             {
                 byte[] new_img_arr = new byte[FW_MAX_FILE_SIZE];
                 Array.Copy(image_array, 0, new_img_arr, 0, FW_MAX_FILE_SIZE);
-                foreach (byte idx in new_img_arr)
+                foreach (byte item in new_img_arr)
                 {
-                    tmp += idx;
+                    signature += item;
                 }
             }
             else
             {
-                foreach (byte idx in image_array)
+                foreach (byte item in image_array)
                 {
-                    tmp += idx;
+                    signature += item;
                 }
             }
-            return tmp.ToString("x");
+            return signature.ToString("x");
         }
         private static string GetFwSize(byte[] image_array) // unit: byte
         {
@@ -148,7 +148,7 @@ namespace CC_Hex2Bin
             }
             return addrHW + addrLW;
         }
-        private static byte[] GetFwEncSettings(byte[] image_array)
+        private static byte[] GetFwEncData(byte[] image_array)
         {
             UInt32 i;
             int n = image_array.Length;
