@@ -297,7 +297,7 @@ namespace CC_Hex2Bin
             }
             ZipFile.CreateFromDirectory(tmp_file_path, zip_file_path);
 
-            using (var archive = ZipFile.Open(@zip_file_path, ZipArchiveMode.Update))
+            using (var archive = ZipFile.Open(zip_file_path, ZipArchiveMode.Update))
             {
                 archive.CreateEntryFromFile(file_path + "/" + file_name + ".bin", file_name + ".bin");
                 archive.CreateEntryFromFile(file_path + "/" + file_name + ".json", file_name + ".json");
